@@ -8,3 +8,10 @@ internal sealed record BatterySnapshot(bool? HasBattery, PowerConnection Connect
 	/// </summary>
 	internal static BatterySnapshot Unknown { get; } = new(null, PowerConnection.Unknown, null, false, null, null);
 }
+
+internal enum PowerConnection
+{
+	Unknown,
+	Battery,
+	AC
+}

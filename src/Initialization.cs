@@ -45,11 +45,11 @@ sealed class SingleInstance : IDisposable
 static class StartupElevation
 {
     internal static string Confirmation =>
-        L.T("EcoMode is running without Administrator privileges.\r\n\r\n")
-        + L.T(
+        Localizer.Translate("EcoMode is running without Administrator privileges.\r\n\r\n")
+        + Localizer.Translate(
             "Restart as Administrator to enable power-plan changes and Edge/Chrome policies, and to restore system settings.\r\n\r\n"
         )
-        + L.T(
+        + Localizer.Translate(
             "Windows will ask for permission. Choose No to continue with user GPU preferences and accessible processes only."
         );
 
@@ -81,7 +81,7 @@ static class StartupElevation
             try
             {
                 var start = CreateStartInfo(
-                    Environment.ProcessPath ?? throw new InvalidOperationException(L.T("The app path is unavailable.")),
+                    Environment.ProcessPath ?? throw new InvalidOperationException(Localizer.Translate("The app path is unavailable.")),
                     Environment.GetCommandLineArgs(),
                     AppContext.BaseDirectory
                 );
@@ -94,7 +94,7 @@ static class StartupElevation
                 // Returning null tells the caller to exit so the elevated copy takes over.
                 if ((launch ?? Launch)(start))
                     return null;
-                failure = L.T("Windows did not start the elevated app.");
+                failure = Localizer.Translate("Windows did not start the elevated app.");
             }
             catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
             {
@@ -111,7 +111,7 @@ static class StartupElevation
                 NotifyAlreadyRunning(notify);
             else if (failure is not null)
                 notify(
-                    L.T("EcoMode could not restart as Administrator. It will continue in standard mode.\r\n\r\n")
+                    Localizer.Translate("EcoMode could not restart as Administrator. It will continue in standard mode.\r\n\r\n")
                         + failure,
                     MessageBoxIcon.Warning
                 );
@@ -133,7 +133,7 @@ static class StartupElevation
     )
     {
         if (!Path.IsPathFullyQualified(executable))
-            throw new InvalidOperationException(L.T("The app path must be absolute."));
+            throw new InvalidOperationException(Localizer.Translate("The app path must be absolute."));
 
         var start = new ProcessStartInfo(executable)
         {
@@ -148,7 +148,7 @@ static class StartupElevation
         if (string.Equals(Path.GetFileNameWithoutExtension(executable), "dotnet", StringComparison.OrdinalIgnoreCase))
         {
             if (commandLine.Length == 0 || string.IsNullOrWhiteSpace(commandLine[0]))
-                throw new InvalidOperationException(L.T("The app assembly path is unavailable."));
+                throw new InvalidOperationException(Localizer.Translate("The app assembly path is unavailable."));
             start.ArgumentList.Add(Path.GetFullPath(commandLine[0]));
         }
 
@@ -165,7 +165,7 @@ static class StartupElevation
 
     private static void NotifyAlreadyRunning(Action<string, MessageBoxIcon> notify) =>
         notify(
-            L.T(
+            Localizer.Translate(
                 "EcoMode is already running in this or another Windows session. Open it from the notification area, or close that instance before starting another."
             ),
             MessageBoxIcon.Information

@@ -40,7 +40,7 @@ public sealed class AppState
         GpuPrefApps = NormalizeNames(GpuPrefApps);
         BypassProcesses = NormalizeNames(BypassProcesses);
         if (GpuPrefApps.Any(path => !Path.IsPathFullyQualified(path) || !string.Equals(Path.GetExtension(path), ".exe", StringComparison.OrdinalIgnoreCase)))
-            throw new InvalidDataException(L.T("GPU applications must be absolute paths to .exe files."));
+            throw new InvalidDataException(Localizer.Translate("GPU applications must be absolute paths to .exe files."));
 
         // Always cleared, so this list is never read from a profile or written back to disk.
         EcoQosProcesses = null;
@@ -62,7 +62,7 @@ public sealed class AppState
     {
         // A JSON literal null deserializes to null and is rejected here.
         var state = JsonSerializer.Deserialize<AppState>(json)
-            ?? throw new InvalidDataException(L.T("The profile contains no settings."));
+            ?? throw new InvalidDataException(Localizer.Translate("The profile contains no settings."));
         state.Normalize();
         return state;
     }
@@ -161,9 +161,9 @@ internal sealed class LanguagePreferences
                 return null;
 
             var code = JsonSerializer.Deserialize<Preference>(_store.Read())?.Language;
-            // Codes not in L.Languages are treated as unset, so an edited or outdated file is
+            // Codes not in Localizer.Languages are treated as unset, so an edited or outdated file is
             // ignored.
-            return L.Languages.Any(language => language.Code == code) ? code : null;
+            return Localizer.Languages.Any(language => language.Code == code) ? code : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -174,7 +174,7 @@ internal sealed class LanguagePreferences
     internal void Save(string code)
     {
         // Rejects codes that Load would discard, so whatever is saved loads back.
-        if (!L.Languages.Any(language => language.Code == code))
+        if (!Localizer.Languages.Any(language => language.Code == code))
             throw new ArgumentOutOfRangeException(nameof(code));
 
         _store.Write(JsonSerializer.Serialize(new Preference { Language = code }));
@@ -188,11 +188,11 @@ internal sealed class LanguagePreferences
 
 internal sealed record ProfilePreset(string Id, string NameSource, string DescriptionSource)
 {
-    // Profile text comes from the active L so each preset appears in the user's
+    // Profile text comes from the active Localizer so each preset appears in the user's
     // language with everything else in the window.
-    internal string Name => L.T(NameSource);
+    internal string Name => Localizer.Translate(NameSource);
 
-    internal string Description => L.T(DescriptionSource);
+    internal string Description => Localizer.Translate(DescriptionSource);
 
     public override string ToString() => Name;
 
@@ -202,7 +202,7 @@ internal sealed record ProfilePreset(string Id, string NameSource, string Descri
         // "ecomode.profiles.battery-saver.json".
         var resource = $"ecomode.profiles.{Id}.json";
         using var stream = typeof(ProfilePreset).Assembly.GetManifestResourceStream(resource)
-            ?? throw new InvalidOperationException(L.T("The {0} preset is missing.", Name));
+            ?? throw new InvalidOperationException(Localizer.Translate("The {0} preset is missing.", Name));
         using var reader = new StreamReader(stream);
         return AppState.Parse(reader.ReadToEnd());
     }
@@ -212,7 +212,7 @@ static class ProfilePresets
 {
     internal static ProfilePreset Get(string id) =>
         All.FirstOrDefault(preset => preset.Id == id)
-        ?? throw new ArgumentException(L.T("Unknown profile preset."), nameof(id));
+        ?? throw new ArgumentException(Localizer.Translate("Unknown profile preset."), nameof(id));
 
     internal static IReadOnlyList<ProfilePreset> All { get; } =
         Array.AsReadOnly<ProfilePreset>(
@@ -313,7 +313,7 @@ internal sealed class ViewPreferences
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             saveFailed(
-                L.T("Your view choice could not be remembered. You may be asked again next time. ")
+                Localizer.Translate("Your view choice could not be remembered. You may be asked again next time. ")
                 + ex.Message
             );
         }
@@ -330,3 +330,15 @@ internal sealed record StartupRegistrationStatus(
     bool Enabled,
     bool UsesCurrentCopy
 );
+
+internal interface IStartupRegistration
+{
+    StartupRegistrationStatus Read();
+    void SetEnabled(bool enabled);
+}
+
+internal enum AppView
+{
+    Simple,
+    Advanced
+}

@@ -20,7 +20,7 @@ static class StartupLaunch
 
     internal static string CurrentCommand() =>
         CreateCommand(
-            Environment.ProcessPath ?? throw new InvalidOperationException(L.T("The app path is unavailable.")),
+            Environment.ProcessPath ?? throw new InvalidOperationException(Localizer.Translate("The app path is unavailable.")),
             Environment.GetCommandLineArgs()
         );
 
@@ -38,7 +38,7 @@ static class StartupLaunch
                 || path.Contains('"')
                 || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0
                 || path.Any(char.IsControl))
-                throw new InvalidOperationException(L.T("The startup executable path is invalid."));
+                throw new InvalidOperationException(Localizer.Translate("The startup executable path is invalid."));
             return '"' + path + '"';
         }
 
@@ -46,7 +46,7 @@ static class StartupLaunch
         if (string.Equals(Path.GetFileNameWithoutExtension(executable), "dotnet", StringComparison.OrdinalIgnoreCase))
         {
             if (commandLine.Length == 0 || string.IsNullOrWhiteSpace(commandLine[0]))
-                throw new InvalidOperationException(L.T("The app assembly path is unavailable."));
+                throw new InvalidOperationException(Localizer.Translate("The app assembly path is unavailable."));
             command += " " + QuotePath(Path.GetFullPath(commandLine[0]));
         }
         // IsAutomatic detects this flag so sign-in launches skip prompts.
@@ -55,7 +55,7 @@ static class StartupLaunch
         // Windows limits HKCU Run values to 260 characters.
         if (command.Length > 260)
             throw new InvalidOperationException(
-                L.T(
+                Localizer.Translate(
                     "The startup command is too long. Move EcoMode to a shorter path and try again."
                 )
             );
