@@ -1,14 +1,21 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Security;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace ecomode;
 
 /// <summary>
-/// The one window: language, preset profiles, the advanced view's settings and start with Windows.
+/// The one window: eco mode and its automation, language, preset profiles, the advanced view's
+/// settings and start with Windows. A 10-second tick reads the battery, switches eco mode and sweeps.
 /// Captions are English here; Localizer.TranslateTree shows them in the current language.
 /// </summary>
 internal sealed class MainForm : Form
 {
+	private readonly CheckBox _eco = Box("Eco mode");
+	private readonly CheckBox _automatic = Box("Turn on eco mode automatically on battery");
+	private readonly Label _status = new() { AutoSize = true };
 	private readonly ComboBox _language = new() { DropDownStyle = ComboBoxStyle.DropDownList };
 	private readonly ComboBox _presets = new()
 	{
@@ -25,6 +32,13 @@ internal sealed class MainForm : Form
 	private readonly CheckBox _startup = Box("Start with Windows");
 	private readonly IStartupRegistration _registration = new WindowsStartupRegistration();
 	private AppState _state = AppState.Load();
+	private readonly AutomationPreferences _automation = new();
+	private readonly AutomaticEcoPolicy _policy = new();
+	private readonly BatteryHistory _history = new();
+	private readonly ProcessSweepSchedule _sweeps = new();
+	private readonly Stopwatch _clock = Stopwatch.StartNew();
+	private readonly System.Windows.Forms.Timer _timer = new() { Interval = 10_000 };
+	private bool _ecoByHand;
 
 	/// <summary>
 	/// Shows a failure's message.
@@ -41,6 +55,7 @@ internal sealed class MainForm : Form
 			FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Padding = new(8)
 		};
 		layout.Controls.AddRange([
+			_eco, _automatic, _status,
 			Caption("Language"), _language,
 			Caption("Preset profile"), _presets, _description, Command("Apply", () => Save(SelectedPreset.CreateState))
 		]);
@@ -79,12 +94,125 @@ internal sealed class MainForm : Form
 			Try(() => _registration.SetEnabled(_startup.Checked));
 			ShowStartup();
 		};
+		_automatic.Checked = _policy.Enabled = _automation.Load();
+		_automatic.Click += (_, _) =>
+		{
+			if (Try(() => _automation.Save(_automatic.Checked)))
+			{
+				_policy.Enabled = _automatic.Checked;
+				_policy.Resume();
+			}
+			else
+				_automatic.Checked = _policy.Enabled;
+		};
+		// Eco turned on by hand stays on; turned off by hand, automation waits for the next power source.
+		_eco.Click += (_, _) =>
+		{
+			_ecoByHand = _eco.Checked;
+			if (!_eco.Checked)
+				_policy.Override();
+			SetEco(_eco.Checked);
+		};
 
 		ShowSettings();
 		ShowStartup();
 		ShowTexts();
 		Localizer.LanguageChanged += ShowTexts;
-		FormClosed += (_, _) => Localizer.LanguageChanged -= ShowTexts;
+		SystemEvents.PowerModeChanged += OnPowerModeChanged;
+		FormClosed += (_, _) =>
+		{
+			Localizer.LanguageChanged -= ShowTexts;
+			SystemEvents.PowerModeChanged -= OnPowerModeChanged;
+			_timer.Dispose();
+		};
+		Tick();
+		_timer.Tick += (_, _) => Tick();
+		_timer.Start();
+	}
+
+	internal void Tick()
+	{
+		var battery = BatterySnapshot.Read();
+		_history.Add(_clock.Elapsed, DateTimeOffset.Now, battery, _eco.Checked);
+		if (_policy.DesiredState(battery, _ecoByHand) is { } desired && desired != _eco.Checked)
+			SetEco(desired);
+		SweepIfDue();
+		ShowStatus();
+	}
+
+	private void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e)
+	{
+		// Elapsed time does not show a sleep, so the history must not span it.
+		if (e.Mode == PowerModes.Resume)
+			_history.Break();
+	}
+
+	private void SetEco(bool on)
+	{
+		_eco.Checked = on;
+		// Off, Due forgets the last sweep and the EcoQoS that sweeps gave is lifted once.
+		SweepIfDue(force: true);
+		if (!on)
+			Sweep(false);
+	}
+
+	private void SweepIfDue(bool force = false)
+	{
+		if (_sweeps.Due(_clock.Elapsed, _eco.Checked && _state.IncludeEcoQos, force))
+			Sweep(true);
+	}
+
+	/// <summary>
+	/// Sets or lifts EcoQoS on every process but this one and the bypass list. A process that can't be
+	/// opened, or has gone, is skipped.
+	/// </summary>
+	private void Sweep(bool on)
+	{
+		var throttling = new NativeMethods.PROCESS_POWER_THROTTLING_STATE
+		{
+			Version = 1,
+			ControlMask = NativeMethods.PROCESS_POWER_THROTTLING_EXECUTION_SPEED,
+			StateMask = on ? NativeMethods.PROCESS_POWER_THROTTLING_EXECUTION_SPEED : 0
+		};
+		foreach (var process in Process.GetProcesses())
+		{
+			using (process)
+			{
+				try
+				{
+					if (process.Id == Environment.ProcessId
+						|| _state.BypassProcesses.Contains(process.ProcessName + ".exe", StringComparer.OrdinalIgnoreCase))
+						continue;
+				}
+				catch (InvalidOperationException)
+				{
+					// The process ended after the list was taken, and its name is gone with it.
+					continue;
+				}
+				var handle = NativeMethods.OpenProcess(NativeMethods.PROCESS_SET_INFORMATION, false, process.Id);
+				if (handle == IntPtr.Zero)
+					continue;
+				NativeMethods.SetProcessInformation(handle, NativeMethods.ProcessPowerThrottling, ref throttling,
+					Marshal.SizeOf(throttling));
+				NativeMethods.CloseHandle(handle);
+			}
+		}
+	}
+
+	private void ShowStatus()
+	{
+		var battery = _history.Samples.LastOrDefault()?.Battery ?? BatterySnapshot.Unknown;
+		List<string> parts = [Localizer.Translate(battery.Connection switch
+		{
+			PowerConnection.Battery => "On battery",
+			PowerConnection.AC => "Plugged in",
+			_ => "Power source unknown"
+		})];
+		if (battery.Percent is { } percent)
+			parts.Add(Localizer.Translate("Battery {0}%", percent));
+		if (_history.DrainPercentPerHour is { } drain)
+			parts.Add(Localizer.Translate("Using {0:0.0}% an hour", drain));
+		_status.Text = string.Join(", ", parts);
 	}
 
 	private ProfilePreset SelectedPreset => (ProfilePreset)_presets.SelectedItem;
@@ -98,6 +226,7 @@ internal sealed class MainForm : Form
 		_presets.Items.Clear();
 		_presets.Items.AddRange(ProfilePresets.All.ToArray());
 		_presets.SelectedIndex = preset;
+		ShowStatus();
 	}
 
 	private void ShowSettings()
@@ -128,7 +257,10 @@ internal sealed class MainForm : Form
 				state.Save();
 				_state = state;
 			}))
+		{
 			ShowSettings();
+			SweepIfDue(force: true);
+		}
 	}
 
 	private bool Try(Action action)

@@ -142,6 +142,22 @@ public sealed class RuleTests : IDisposable
 	}
 
 	[Fact]
+	public void BatteryReadingMapsUnknownValuesToNulls()
+	{
+		var path = Path.Combine(_folder, "battery");
+		Environment.SetEnvironmentVariable("ECOMODE_BATTERY", path);
+		Assert.Equal(BatterySnapshot.Unknown, BatterySnapshot.Read());
+		Directory.CreateDirectory(_folder);
+		File.WriteAllText(path, "255 255 255 -1");
+		Assert.Equal(BatterySnapshot.Unknown, BatterySnapshot.Read());
+		File.WriteAllText(path, "1 128 255 -1");
+		Assert.Equal(new BatterySnapshot(false, PowerConnection.AC, null, false, null, null), BatterySnapshot.Read());
+		File.WriteAllText(path, "0 9 55 1800");
+		Assert.Equal(new BatterySnapshot(true, PowerConnection.Battery, 55, true, TimeSpan.FromMinutes(30), null),
+			BatterySnapshot.Read());
+	}
+
+	[Fact]
 	public void SweepsComeAtMostOnceAMinuteUnlessForced()
 	{
 		var schedule = new ProcessSweepSchedule();
