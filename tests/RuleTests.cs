@@ -81,7 +81,7 @@ public sealed class RuleTests : IDisposable
 	[Fact]
 	public void StartupRegistrationWritesReadsAndRemovesTheRunValue()
 	{
-		var keyPath = @"Software\EcoModeTests\" + Guid.NewGuid();
+		var keyPath = @"Software\EcoModeTests";
 		var command = "\"/apps/EcoMode.exe\" --startup";
 		var registration = new WindowsStartupRegistration(Registry.CurrentUser, keyPath, () => command);
 		try
