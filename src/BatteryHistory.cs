@@ -69,11 +69,11 @@ internal sealed class BatteryHistory
 				later = earlier;
 			}
 
-			var minutes = (last.Elapsed - later.Elapsed).TotalHours;
+			var hours = (last.Elapsed - later.Elapsed).TotalHours;
 			var loss = (later.Battery.Percent ?? lastPercent) - lastPercent;
 			// Needs a five-minute span and a real loss. For example, 80% to 77% over 12 minutes
 			// gives 3 / 0.2 h = 15% per hour.
-			return minutes >= 5 / 60.0 && loss > 0 ? loss / minutes : null;
+			return hours >= 5 / 60.0 && loss > 0 ? loss / hours : null;
 		}
 	}
 }
