@@ -1,8 +1,8 @@
 namespace ecomode;
 
-// Adjacent records after a monotonic-clock jump are outside route battery
-// policy. Within a continuous interval, only time-in-circuit proves a lasting
-// drop; one percentage point is not a useful route signal.
+// Adjacent samples across a monotonic-clock jump are outside the drain
+// estimate. Within a continuous interval, only elapsed time proves a lasting
+// drop; one percentage point is not a useful signal.
 internal sealed record BatterySample(TimeSpan Elapsed, DateTimeOffset Time, BatterySnapshot Battery,
 	bool EcoOn, bool BreakBefore);
 
